@@ -57,4 +57,12 @@ internal static partial class ProxyLogonRecovery {
     finally { if (Marshal.IsComObject(scheduler)) Marshal.FinalReleaseComObject(scheduler); }
     return finish;
   }
+
+  /// <summary>
+  /// Returns the registered task of that name in the folder, or null when the folder has none.
+  /// </summary>
+  private static dynamic Existing(dynamic folder, string name) {
+    try { return folder.GetTask(name); }
+    catch (COMException e) when (e.HResult == unchecked((int)0x80070002)) { return null; }
+  }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 internal static partial class ProxyLogonRecovery
 {
     static object SelfTest()
@@ -130,5 +131,18 @@ internal static partial class ProxyLogonRecovery
         Assert(RecoverOne(b,R,W,ProbePort)=="restored"&&writes==1&&current.Flags==9u);
         long activationMilliseconds=timer.ElapsedMilliseconds;
         return new{ok=true,live=true,nonblocking=true,dead=true,unknown=pending=="unknown",prepareMilliseconds=prepareMilliseconds,activationMilliseconds=activationMilliseconds,remained=false,count=0};
+    }
+    static object TaskSelfTest()
+    {
+        string name=TaskName+" self-test";
+        Assert(RegisterTask(Process.GetCurrentProcess().MainModule.FileName,name,true));
+        dynamic s=Scheduler();
+        try{
+            dynamic root=s.GetFolder("\\");
+            Assert(Existing(root,name)!=null);
+            root.DeleteTask(name,0);
+            Assert(Existing(root,name)==null);
+        }finally{if(Marshal.IsComObject(s))Marshal.FinalReleaseComObject(s);}
+        return new{ok=true,registered=true,deleted=true,remained=false};
     }
 }
