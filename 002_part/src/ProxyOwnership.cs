@@ -211,10 +211,13 @@ internal static class ProxyGuardian {
         // A second read just before writing makes the write conditional: if anything changed the
         // settings since the first read, nothing is written and the caller sees false.
         if (!Same(current, read())) return false;
+        ParanoiaProxy.Snapshot written = new ParanoiaProxy.Snapshot {
+            Flags = target.Flags, Server = target.Server, Bypass = target.Bypass, AutoConfig = target.AutoConfig };
         write(target);
         ParanoiaProxy.Snapshot actual = read();
-        // Success needs a read-back, so a write that had no effect is not reported as restored.
-        return Valid(actual) && !Owned(actual, request);
+        // Success needs a read-back of exactly what was written, so a write that had no effect or
+        // was overwritten at once is not reported as restored.
+        return Valid(actual) && !Owned(actual, request) && Same(actual, written);
     }
 
     internal static int Run() {

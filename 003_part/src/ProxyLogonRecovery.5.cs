@@ -77,7 +77,7 @@ internal static partial class ProxyLogonRecovery
             Action<ParanoiaProxy.Snapshot> W=delegate(ParanoiaProxy.Snapshot s){current=s;writes++;};
             Func<int,bool?> P=delegate{return variant=="live";};
             Action<string> C=delegate{cleared++;};
-            Action<string> Pr=delegate{};
+            Action<string> Pr=C;
             string r=RecoverStored(file,record,R,W,P,C,Pr);
             // Without a readable record, or while the proxy is live, nothing is restored.
             bool owned=variant!="empty"&&variant!="invalid"&&variant!="live";

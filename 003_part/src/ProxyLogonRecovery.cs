@@ -172,10 +172,14 @@ internal static partial class ProxyLogonRecovery
     private static string RecoverWithRetries(Func<string> recover, Action wait)
     {
         string last = null;
+        bool restored = false;
         for (int i = 0; i < 3; i++)
         {
+            // A restore is checked again, so a proxy set back at once is seen; a check that then
+            // finds nothing left keeps the restore as the result.
             last = recover();
-            if (last != "unknown" && last != "retry") return last;
+            if (last == "restored") restored = true;
+            else if (last != "unknown" && last != "retry") return restored && (last == "empty" || last == "external") ? "restored" : last;
             if (i < 2) wait();
         }
         return last;
