@@ -64,7 +64,7 @@ public static class NetworkCheck {
                         if (errors != SslPolicyErrors.None) return "TLS FAIL certificate: " + errors;
                         return "TLS FAIL error: " + ex.GetBaseException().Message;
                     }
-                    return "TLS OK " + ssl.SslProtocol + ", " + ssl.CipherAlgorithm + ", сертификат подтверждён (" + address + ":" + port + ")";
+                    return "TLS OK " + ssl.SslProtocol + ", сертификат подтверждён (" + address + ":" + port + ")";
                 }
             }
         } catch (Exception ex) {
