@@ -50,16 +50,28 @@ public class NetworkRecoveryTests {
         Assert.Contains("\"analysis\":{\"checkedSites\":", result.Output);
     }
 
+    /// <summary>Sets a WinHTTP proxy in the winhttp stand-in's file: access type, then each string as its length and UTF-16 text.</summary>
+    void DeadWinHttpProxy(int port) {
+        Directory.CreateDirectory(Path.Combine(home, ".winstub"));
+        byte[] server = System.Text.Encoding.Unicode.GetBytes("127.0.0.1:" + port);
+        using (var writer = new BinaryWriter(File.Create(Path.Combine(home, ".winstub", "winhttp")))) {
+            writer.Write(3u); writer.Write((uint)server.Length / 2); writer.Write(server); writer.Write(uint.MaxValue);
+        }
+    }
+
     [Fact]
-    public void EmbeddedRepairThroughTheHostTurnsOffADeadProxyAndSavesACopy() {
-        DeadProxy();
+    public void EmbeddedRepairThroughTheHostTurnsOffDeadProxiesAndSavesCopies() {
+        DeadWinHttpProxy(DeadProxy());
+        Assert.Contains("WinHTTP: прокси 127.0.0.1:", Programs.Run(home, App, "--embedded", "{\"operation\":\"check\"}").Output);
         var result = Programs.Run(home, Host, "", pid => "{\"operation\":\"repair\",\"host\":\"\",\"confirmed\":true,\"parentPid\":" + pid + "}");
         Assert.Equal(0, result.Exit);
         Assert.Contains("\"success\":true", result.Output);
-        Assert.Contains("\"changed\":[\"proxy\",\"dns\"]", result.Output);
+        Assert.Contains("\"changed\":[\"proxy\",\"dns\",\"winhttp\"]", result.Output);
+        Assert.Contains("WinHTTP: прямое подключение", result.Output);
         Assert.Contains("\"Flags\":1,", Programs.Run(home, Helper, "read").Output);
         string backups = Path.Combine(home, ".local", "share", "DorreTix", "NetworkRecovery", "backups");
         Assert.Single(Directory.GetFiles(backups, "proxy-before.json", SearchOption.AllDirectories));
+        Assert.Single(Directory.GetFiles(backups, "winhttp-before.json", SearchOption.AllDirectories));
     }
 
     [Fact]
