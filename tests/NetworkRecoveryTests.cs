@@ -42,8 +42,8 @@ public class NetworkRecoveryTests {
     }
 
     [Fact]
-    public void EmbeddedCheckAnswersOneJsonLine() {
-        var result = Programs.Run(home, App, "--embedded", "{\"operation\":\"check\",\"host\":\"\"}");
+    public void EmbeddedCheckThroughTheHostAnswersOneJsonLine() {
+        var result = Programs.Run(home, Host, "", "{\"operation\":\"check\",\"host\":\"\"}");
         Assert.Equal(0, result.Exit);
         Assert.Single(result.Output.Trim().Split('\n'));
         Assert.Contains("\"success\":true", result.Output);
