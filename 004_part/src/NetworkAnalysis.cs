@@ -71,7 +71,7 @@ public static class NetworkAnalysis
   try{WinHttpRepair.Snapshot winhttp=WinHttpRepair.Read();var endpoints=RecoveryService.LocalEndpoints(winhttp.Server);env.deadWinHttpProxy=winhttp.AccessType==3&&endpoints!=null&&endpoints.All(RecoveryService.IsClosed);}catch{unavailable.Add("WinHTTP");}
   // Each process name is checked on its own, so one failed lookup still leaves the others;
   // duplicate failure labels are removed at the end.
-  foreach(string name in new[]{"dorretix-xray","dorretix-tunnel","dorretix-tun2proxy","sing-box","xray"}){try{Process[] list=Process.GetProcessesByName(name);if(list.Length>0)env.vpnCoreRunning=true;foreach(Process process in list)process.Dispose();}catch{unavailable.Add("VPN-процессы");}}
+  foreach(string name in RecoveryService.CoreProcesses){try{Process[] list=Process.GetProcessesByName(name);if(list.Length>0)env.vpnCoreRunning=true;foreach(Process process in list)process.Dispose();}catch{unavailable.Add("VPN-процессы");}}
   try
   {
    foreach(NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())

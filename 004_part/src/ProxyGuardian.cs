@@ -28,7 +28,7 @@ internal static class ProxyGuardian {
         return s!=null && s.Flags<=15 && ValidText(s.Server) && ValidText(s.Bypass) && ValidText(s.AutoConfig);
     }
     private static bool ValidText(string s) { return s==null || (s.Length<=8192 && s.IndexOf('\0')<0); }
-    private static bool Same(ParanoiaProxy.Snapshot a,ParanoiaProxy.Snapshot b) {
+    internal static bool Same(ParanoiaProxy.Snapshot a,ParanoiaProxy.Snapshot b) {
         return a.Flags==b.Flags && a.Server==b.Server && a.Bypass==b.Bypass && a.AutoConfig==b.AutoConfig;
     }
     private static bool Owned(ParanoiaProxy.Snapshot s,Request request) {

@@ -137,7 +137,7 @@ public static class WinHttpRepair {
 public static class RecoveryService {
     public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 1048576 };
     static readonly string[] Sites = { "www.microsoft.com", "www.cloudflare.com", "www.google.com" };
-    static readonly string[] CoreProcesses = { "dorretix-xray", "dorretix-tunnel", "dorretix-tun2proxy", "sing-box", "xray" };
+    internal static readonly string[] CoreProcesses = { "dorretix-xray", "dorretix-tunnel", "dorretix-tun2proxy", "sing-box", "xray" };
 
     public static string BackupDirectory {
         get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorreTix", "NetworkRecovery", "backups"); }
@@ -221,10 +221,6 @@ public static class RecoveryService {
             foreach (Process process in list) process.Dispose();
             if (list.Length > 0) throw new InvalidOperationException("VPN активен — изменение отменено. Полностью закройте VPN-клиент (" + name + ") и повторите.");
         }
-    }
-
-    static bool Same(ParanoiaProxy.Snapshot a, ParanoiaProxy.Snapshot b) {
-        return a.Flags == b.Flags && a.Server == b.Server && a.Bypass == b.Bypass && a.AutoConfig == b.AutoConfig;
     }
 
     static string Describe(ParanoiaProxy.Snapshot proxy) {
@@ -314,9 +310,9 @@ public static class RecoveryService {
             Directory.CreateDirectory(BackupDirectory);
             File.WriteAllText(UndoFile, copy);
             RequireClosedClients();
-            if (!Same(before, ParanoiaProxy.Read())) throw new InvalidOperationException("Настройки прокси изменились во время проверки. Изменение отменено.");
+            if (!ProxyGuardian.Same(before, ParanoiaProxy.Read())) throw new InvalidOperationException("Настройки прокси изменились во время проверки. Изменение отменено.");
             ParanoiaProxy.Write(plan.Flags, plan.Server, plan.Bypass, plan.AutoConfig);
-            if (!Same(plan, ParanoiaProxy.Read())) throw new InvalidOperationException("Windows не применила новые настройки прокси.");
+            if (!ProxyGuardian.Same(plan, ParanoiaProxy.Read())) throw new InvalidOperationException("Windows не применила новые настройки прокси.");
             return "Прокси Windows: неработающий локальный прокси или PAC отключён, копия сохранена («Вернуть прокси» отменит).";
         }
     }
@@ -360,7 +356,7 @@ public static class RecoveryService {
             var copy = Json.Deserialize<Dictionary<string, ParanoiaProxy.Snapshot>>(File.ReadAllText(UndoFile));
             RequireClosedClients();
             // Settings changed after the repair are the user's newer choice and are not overwritten.
-            if (!Same(copy["after"], ParanoiaProxy.Read())) throw new InvalidOperationException("Настройки прокси изменились после восстановления. Возврат отменён.");
+            if (!ProxyGuardian.Same(copy["after"], ParanoiaProxy.Read())) throw new InvalidOperationException("Настройки прокси изменились после восстановления. Возврат отменён.");
             ParanoiaProxy.Snapshot before = copy["before"];
             ParanoiaProxy.Write(before.Flags, before.Server, before.Bypass, before.AutoConfig);
             File.Delete(UndoFile);
