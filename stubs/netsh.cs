@@ -2,7 +2,10 @@
 // WinsockRepair.Command runs. Linux has no Winsock catalog: "show catalog" lists the kernel's
 // socket protocols (/proc/net/protocols), "dump" prints the protocol table (/etc/protocols), and
 // "reset" records the reset in $HOME/.winstub/winsock-reset and asks for a restart as Windows does.
+// One more verb serves the recovery app's adapter repair: "interface set interface name=<name>
+// admin=disabled" takes that link down on this machine (ip link set dev <name> down).
 using System;
+using System.Diagnostics;
 using System.IO;
 
 static class Netsh {
@@ -20,6 +23,11 @@ static class Netsh {
                 File.WriteAllText(Path.Combine(directory, "winsock-reset"), DateTime.UtcNow.ToString("o"));
                 Console.WriteLine("Successfully reset the Winsock Catalog.");
                 Console.WriteLine("You must restart the computer in order to complete the reset.");
+            } else if (args.Length == 5 && verb.StartsWith("interface set interface name=") && args[3].StartsWith("name=") && args[4] == "admin=disabled") {
+                using (var ip = Process.Start(new ProcessStartInfo("ip", "link set dev \"" + args[3].Substring(5) + "\" down") { UseShellExecute = false })) {
+                    ip.WaitForExit();
+                    return ip.ExitCode;
+                }
             } else {
                 Console.Error.WriteLine("The following command was not found: " + verb + ".");
                 return 1;

@@ -101,6 +101,19 @@ public class NetworkRecoveryTests {
     }
 
     [Fact]
+    public void EmbeddedRepairThroughTheHostDisablesLeftoverAdaptersThroughNetsh() {
+        Shell(home, "ip link add DorreTix1 type veth peer name DorreTix2 && ip link set dev DorreTix1 up && ip link set dev DorreTix2 up");
+        try {
+            var result = Programs.Run(home, Host, "", pid => "{\"operation\":\"repair\",\"host\":\"\",\"confirmed\":true,\"parentPid\":" + pid + "}");
+            Assert.Single(result.Output.Trim().Split('\n'));
+            Assert.Matches("Адаптер DorreTix отключён: DorreTix[12], DorreTix[12]\\.", result.Output);
+            Assert.Matches("\"changed\":\\[[^]]*\"adapters\"", result.Output);
+            Assert.DoesNotContain("Остался активный адаптер", result.Output);
+            Shell(home, "! ip link show up | grep DorreTix");
+        } finally { Shell(home, "ip link del DorreTix1"); }
+    }
+
+    [Fact]
     public void TestLocalAcceptsOnlyAVerifiedTlsHandshake() {
         Shell(home, "openssl req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=localhost -addext subjectAltName=DNS:localhost 2>/dev/null" +
             " && openssl pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");

@@ -343,8 +343,10 @@ public static class RecoveryService {
             RequireClosedClients();
             // Disabling the adapter also removes the routes that point through it.
             using (var process = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "netsh.exe"),
-                "interface set interface name=\"" + name.Replace("\"", "") + "\" admin=disabled") { UseShellExecute = false, CreateNoWindow = true })) {
-                if (!process.WaitForExit(20000) || process.ExitCode != 0) throw new InvalidOperationException("Windows не отключила адаптер " + name + ".");
+                "interface set interface name=\"" + name.Replace("\"", "") + "\" admin=disabled") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true })) {
+                var output = process.StandardOutput.ReadToEndAsync(); var error = process.StandardError.ReadToEndAsync();
+                bool exited = process.WaitForExit(20000);
+                if (!exited || process.ExitCode != 0) throw new InvalidOperationException(("Windows не отключила адаптер " + name + ". " + (exited ? output.Result + error.Result : "")).Trim());
             }
         }
         return "Адаптер DorreTix отключён: " + string.Join(", ", names.ToArray()) + ".";
