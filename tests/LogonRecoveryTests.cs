@@ -76,7 +76,28 @@ public class LogonRecoveryTests {
     }
 
     [Fact]
-    public void InstallFallsBackToTheRunKeyAndUninstallRemovesIt() {
+    public void TaskSelfTestRegistersAndDeletesItsTask() {
+        var result = Programs.Run(home, Logon, "--self-test-task");
+        Assert.Equal(0, result.Exit);
+        Assert.Equal("{\"ok\":true,\"registered\":true,\"deleted\":true,\"remained\":false}", result.Output.Trim());
+        Assert.Empty(Directory.GetFiles(Path.Combine(home, ".winstub", "tasks")));
+    }
+
+    [Fact]
+    public void InstallRegistersTheSignInTaskAndUninstallRemovesIt() {
+        string tasks = Path.Combine(home, ".winstub", "tasks");
+        Assert.Equal("{\"ok\":true,\"mechanism\":\"task\"}", Programs.Run(home, Logon, "--install").Output.Trim());
+        string task = File.ReadAllText(Assert.Single(Directory.GetFiles(tasks)));
+        string copy = Assert.Single(Directory.GetFiles(Path.Combine(home, ".config", "paranoia-guard", "recovery"), "dorretix-logon-*.exe"));
+        Assert.Contains("{\"Path\":\"" + copy + "\",\"Arguments\":\"--logon\"", task);
+        Assert.Equal(0, Programs.Run(home, Logon, "--uninstall").Exit);
+        Assert.Empty(Directory.GetFiles(tasks));
+    }
+
+    [Fact]
+    public void InstallFallsBackToTheRunKeyWhenTheSchedulerFailsAndUninstallRemovesIt() {
+        Directory.CreateDirectory(Path.Combine(home, ".winstub"));
+        File.WriteAllText(Path.Combine(home, ".winstub", "tasks"), "");
         string run = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
         Assert.Equal("{\"ok\":true,\"mechanism\":\"run\"}", Programs.Run(home, Logon, "--install").Output.Trim());
         Assert.Contains("--logon", File.ReadAllText(run));

@@ -62,12 +62,17 @@ public class NetworkRecoveryTests {
     [Fact]
     public void EmbeddedRepairThroughTheHostTurnsOffDeadProxiesAndSavesCopies() {
         DeadWinHttpProxy(DeadProxy());
-        Assert.Contains("WinHTTP: прокси 127.0.0.1:", Programs.Run(home, App, "--embedded", "{\"operation\":\"check\"}").Output);
+        Programs.FirewallRules(home, Programs.OwnRule + ":true");
+        string check = Programs.Run(home, App, "--embedded", "{\"operation\":\"check\"}").Output;
+        Assert.Contains("WinHTTP: прокси 127.0.0.1:", check);
+        Assert.Contains("Включена блокировка DorreTix", check);
         var result = Programs.Run(home, Host, "", pid => "{\"operation\":\"repair\",\"host\":\"\",\"confirmed\":true,\"parentPid\":" + pid + "}");
         Assert.Equal(0, result.Exit);
         Assert.Contains("\"success\":true", result.Output);
-        Assert.Contains("\"changed\":[\"proxy\",\"dns\",\"winhttp\"]", result.Output);
+        Assert.Contains("\"changed\":[\"proxy\",\"dns\",\"firewall\",\"winhttp\"]", result.Output);
         Assert.Contains("WinHTTP: прямое подключение", result.Output);
+        Assert.DoesNotContain("Включена блокировка DorreTix", result.Output);
+        Assert.EndsWith("\tfalse", File.ReadAllText(Path.Combine(home, ".winstub", "firewall")).Trim());
         Assert.Contains("\"Flags\":1,", Programs.Run(home, Helper, "read").Output);
         string backups = Path.Combine(home, ".local", "share", "DorreTix", "NetworkRecovery", "backups");
         Assert.Single(Directory.GetFiles(backups, "proxy-before.json", SearchOption.AllDirectories));

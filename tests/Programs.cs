@@ -44,5 +44,13 @@ static class Programs {
         }
     }
 
+    /// <summary>Writes the firewall stand-in's rules file: one line a rule with the given name and Enabled state.</summary>
+    public static void FirewallRules(string home, params string[] rules) {
+        Directory.CreateDirectory(Path.Combine(home, ".winstub"));
+        File.WriteAllLines(Path.Combine(home, ".winstub", "firewall"), Array.ConvertAll(rules, rule => rule.Replace(":", "\t2\t0\t256\t\t\t")));
+    }
+
+    public const string OwnRule = "Paranoia Guard - VPN Drop Protection";
+
     public static string Base64(object value) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(Json.Serialize(value))); }
 }

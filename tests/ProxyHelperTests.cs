@@ -60,6 +60,14 @@ public class ProxyHelperTests {
     }
 
     [Fact]
+    public void FirewallStatusCountsOnlyTheOwnBlockRules() {
+        Programs.FirewallRules(home, Programs.OwnRule + ":true", Programs.OwnRule + ":false", "Other:true");
+        var result = Programs.Run(home, Helper, "firewall-status");
+        Assert.Equal(0, result.Exit);
+        Assert.Equal("{\"blocking\":true,\"profiles\":2,\"connected\":1}", result.Output.Trim());
+    }
+
+    [Fact]
     public void AMalformedRequestFails() {
         var result = Programs.Run(home, Helper, "enable", "not base64");
         Assert.Equal(1, result.Exit);
