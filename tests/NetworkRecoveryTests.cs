@@ -80,6 +80,15 @@ public class NetworkRecoveryTests {
     }
 
     [Fact]
+    public void EmbeddedContextSelfTestAllowsOnlyTheHostAsParent() {
+        string host = Path.Combine(Programs.Bin, Host);
+        var result = Programs.Run(home, "/bin/sh", "-c 'exec \"" + host + "\" --embedded-context-self-test $$'");
+        Assert.Equal(0, result.Exit);
+        Assert.Equal("{\"allowed\":true,\"mutated\":false}", result.Output.Trim());
+        Assert.Equal(1, Programs.Run(home, App, "--embedded-context-self-test " + Process.GetCurrentProcess().Id).Exit);
+    }
+
+    [Fact]
     public void EmbeddedRepairIsRefusedWithoutTheHostOrConfirmation() {
         DeadProxy();
         int self = Process.GetCurrentProcess().Id;
@@ -151,6 +160,15 @@ public class NetworkRecoveryTests {
         listener.Stop();
         Assert.Equal(1, Programs.Run(home, App, "--test-tcp-local " + port + " " + file).Exit);
         Assert.Contains("TCP CLOSED", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void UiPreviewWritesAPngOfTheWindow() {
+        string file = Path.Combine(home, "preview.png");
+        Assert.Equal(0, Programs.Run(home, App, "--ui-preview " + file, (string)null, "xvfb-run").Exit);
+        byte[] png = File.ReadAllBytes(file);
+        Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(png, 1, 3));
+        Assert.True(IPAddress.NetworkToHostOrder(BitConverter.ToInt32(png, 16)) >= 980 && IPAddress.NetworkToHostOrder(BitConverter.ToInt32(png, 20)) >= 740);
     }
 
     [Fact]

@@ -22,8 +22,9 @@ static class Programs {
         return Run(home, program, arguments, pid => input, wrapper);
     }
 
-    /// <summary>The input may name the started process, as the embedded mode's parentPid does.</summary>
-    public static Result Run(string home, string program, string arguments, Func<int, string> input, string wrapper = null) {
+    /// <summary>The input may name the started process, as the embedded mode's parentPid does; a
+    /// control channel such as the guard's stays open until the program ends when closeInput is false.</summary>
+    public static Result Run(string home, string program, string arguments, Func<int, string> input, string wrapper = null, bool closeInput = true) {
         string path = Path.Combine(Bin, program);
         string file = path.EndsWith(".exe") ? "mono" : path;
         string args = path.EndsWith(".exe") ? "\"" + path + "\" " + arguments : arguments;
@@ -36,7 +37,7 @@ static class Programs {
         using (var process = Process.Start(start)) {
             string line = input(process.Id);
             if (line != null) process.StandardInput.WriteLine(line);
-            process.StandardInput.Close();
+            if (closeInput) process.StandardInput.Close();
             var error = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
             if (!process.WaitForExit(120000)) { process.Kill(); throw new TimeoutException(program + " " + arguments); }

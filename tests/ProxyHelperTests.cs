@@ -60,6 +60,26 @@ public class ProxyHelperTests {
     }
 
     [Fact]
+    public void GuardRestoresTheSavedSettingsOnceItsParentEnds() {
+        // The proxy's listener stays up, so only the parent's end can start the restore.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        string expected = "http=127.0.0.1:" + port + ";https=127.0.0.1:" + port, nonce = System.Guid.NewGuid().ToString("N");
+        Programs.Run(home, Helper, "enable", Programs.Base64(new { settings = new { Flags = 3, Server = expected, Bypass = "<local>" } }));
+        try {
+            using (var parent = System.Diagnostics.Process.Start("sleep", "2")) {
+                string request = Programs.Base64(new { settings = new { Flags = 1 }, expected = expected, expectedBypass = "<local>",
+                    parentExecutable = parent.MainModule.FileName, nonce = nonce, parentPid = parent.Id });
+                var guard = Programs.Run(home, Helper, "guard", pid => request, null, false);
+                Assert.Equal(0, guard.Exit);
+                Assert.Equal("PG_GUARD_READY:" + nonce + "\nPG_GUARD_RESTORED", guard.Output.Trim());
+            }
+        } finally { listener.Stop(); }
+        Assert.Contains("\"Flags\":1,\"Server\":null", Programs.Run(home, Helper, "read").Output);
+    }
+
+    [Fact]
     public void FirewallStatusCountsOnlyTheOwnBlockRules() {
         Programs.FirewallRules(home, Programs.OwnRule + ":true", Programs.OwnRule + ":false", "Other:true");
         var result = Programs.Run(home, Helper, "firewall-status");
