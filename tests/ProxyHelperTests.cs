@@ -68,9 +68,10 @@ public class ProxyHelperTests {
         string expected = "http=127.0.0.1:" + port + ";https=127.0.0.1:" + port, nonce = System.Guid.NewGuid().ToString("N");
         Programs.Run(home, Helper, "enable", Programs.Base64(new { settings = new { Flags = 3, Server = expected, Bypass = "<local>" } }));
         try {
-            using (var parent = System.Diagnostics.Process.Start("sleep", "2")) {
+            // Named by its path: just after the start, the child may not have run it yet.
+            using (var parent = System.Diagnostics.Process.Start("/usr/bin/sleep", "2")) {
                 string request = Programs.Base64(new { settings = new { Flags = 1 }, expected = expected, expectedBypass = "<local>",
-                    parentExecutable = parent.MainModule.FileName, nonce = nonce, parentPid = parent.Id });
+                    parentExecutable = "/usr/bin/sleep", nonce = nonce, parentPid = parent.Id });
                 var guard = Programs.Run(home, Helper, "guard", pid => request, null, false);
                 Assert.Equal(0, guard.Exit);
                 Assert.Equal("PG_GUARD_READY:" + nonce + "\nPG_GUARD_RESTORED", guard.Output.Trim());
