@@ -39,6 +39,7 @@ public class NetworkRecoveryTests {
         Assert.Contains("Windows-прокси: включён (127.0.0.1:" + port + ")", report);
         Assert.Contains("WinHTTP: прямое подключение", report);
         Assert.Contains("Неработающий локальный прокси или PAC", report);
+        Assert.DoesNotContain("Часть системных проверок недоступна", report);
     }
 
     [Fact]
