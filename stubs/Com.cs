@@ -32,9 +32,9 @@ public sealed class Type {
 namespace WinStub {
     static class Store {
         public static string File(string name) {
-            string directory = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/tmp", ".winstub");
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(directory, name)));
-            return Path.Combine(directory, name);
+            string file = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/tmp", ".winstub", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            return file;
         }
     }
 

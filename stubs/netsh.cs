@@ -23,7 +23,7 @@ static class Netsh {
                 File.WriteAllText(Path.Combine(directory, "winsock-reset"), DateTime.UtcNow.ToString("o"));
                 Console.WriteLine("Successfully reset the Winsock Catalog.");
                 Console.WriteLine("You must restart the computer in order to complete the reset.");
-            } else if (args.Length == 5 && verb.StartsWith("interface set interface name=") && args[3].StartsWith("name=") && args[4] == "admin=disabled") {
+            } else if (args.Length == 5 && string.Join(" ", args, 0, 3) == "interface set interface" && args[3].StartsWith("name=") && args[4] == "admin=disabled") {
                 using (var ip = Process.Start(new ProcessStartInfo("ip", "link set dev \"" + args[3].Substring(5) + "\" down") { UseShellExecute = false })) {
                     ip.WaitForExit();
                     return ip.ExitCode;
