@@ -86,6 +86,9 @@ public class ProxyHelperTests {
         var result = Programs.Run(home, Helper, "firewall-status");
         Assert.Equal(0, result.Exit);
         Assert.Equal("{\"blocking\":true,\"profiles\":2,\"connected\":1}", result.Output.Trim());
+        // With every own rule disabled nothing blocks.
+        Programs.FirewallRules(home, Programs.OwnRule + ":false");
+        Assert.Equal("{\"blocking\":false,\"profiles\":1,\"connected\":0}", Programs.Run(home, Helper, "firewall-status").Output.Trim());
     }
 
     [Fact]

@@ -34,9 +34,9 @@ public static class ProxyProgram {
         blocking++;
         if ((bool)rule.Enabled) connected++;
       }
-      // blocking is always true here; profiles is the count of matching rules, not of firewall
-      // profiles.
-      return new { blocking = true, profiles = blocking, connected = connected };
+      // blocking is true only while a matching rule is enabled; profiles is the count of matching
+      // rules, not of firewall profiles.
+      return new { blocking = connected > 0, profiles = blocking, connected = connected };
     } finally {
       // The policy COM object is released even when reading a rule throws.
       if (Marshal.IsComObject(policy)) Marshal.ReleaseComObject(policy);
