@@ -19,8 +19,8 @@ public static class ParanoiaProxy
     }
 
     /// <summary>
-    /// The three fields overlap at offset 0, so Value is 8 bytes on any platform. Only one of them
-    /// is meaningful, depending on the option Id.
+    /// The three fields overlap at offset 0, so Value is 8 bytes on any platform, aligned like the
+    /// pointer as the native union is. Only one of them is meaningful, depending on the option Id.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
     public struct Value
@@ -32,12 +32,12 @@ public static class ParanoiaProxy
         public IntPtr Text;
 
         [FieldOffset(0)]
-        public long Time;
+        public System.Runtime.InteropServices.ComTypes.FILETIME Time;
     }
 
     /// <summary>
-    /// With 8-byte alignment of Value, each Option takes 16 bytes, so four items need a 64-byte
-    /// buffer.
+    /// Each Option takes 16 bytes on 64-bit and 12 on 32-bit, as the native one does, so four items
+    /// need a 64-byte or a 48-byte buffer.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct Option

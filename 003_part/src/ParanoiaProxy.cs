@@ -30,7 +30,7 @@ public static class ParanoiaProxy
     {
         [FieldOffset(0)] public uint Number;
         [FieldOffset(0)] public IntPtr Text;
-        [FieldOffset(0)] public long Time;
+        [FieldOffset(0)] public System.Runtime.InteropServices.ComTypes.FILETIME Time;
     }
     [DllImport("wininet.dll", EntryPoint = "InternetQueryOptionW", SetLastError = true)]
     static extern bool Query(IntPtr handle, uint option, ref Options options, ref uint size);

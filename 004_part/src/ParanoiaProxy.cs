@@ -130,9 +130,9 @@ public static class ParanoiaProxy {
         [FieldOffset(0)] public uint Number;
         [FieldOffset(0)] public IntPtr Text;
         /// <summary>
-        /// The 8-byte long makes this union 8 bytes wide on both 32-bit and 64-bit, so Option keeps
-        /// its native size even though Time is never read.
+        /// The two-word FILETIME makes this union 8 bytes wide on both 32-bit and 64-bit, aligned
+        /// like the pointer, so Option keeps its native size even though Time is never read.
         /// </summary>
-        [FieldOffset(0)] public long Time;
+        [FieldOffset(0)] public System.Runtime.InteropServices.ComTypes.FILETIME Time;
     }
 }
