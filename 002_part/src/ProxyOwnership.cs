@@ -274,6 +274,7 @@ internal static class ProxyGuardian {
                 // The listener is probed only while the settings are still owned. Otherwise false
                 // is passed in, and the count resets because owned is false.
                 bool? listener = owned ? PortOpen(port) : false;
+                if (Interlocked.CompareExchange(ref disarmed, 0, 0) != 0) return 0;
                 if (NeedsRestore(false, false, owned, listener, ref failures)) {
                     TryRestore(request);
                     return 0;

@@ -213,6 +213,7 @@ internal static class ProxyGuardian {
                 ParanoiaProxy.Snapshot current=ParanoiaProxy.Read();
                 if(Owned(current,request)) {
                     bool? open=PortOpen(expectedPort);
+                    if(Interlocked.CompareExchange(ref disarmed,0,0)!=0) return 0;
                     if(NeedsRestore(false,false,true,open,ref listenerFailures)) {
                         TryRestore(request); return 0;
                     }
