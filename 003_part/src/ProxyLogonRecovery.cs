@@ -69,21 +69,21 @@ internal static partial class ProxyLogonRecovery
 
     private static string ReadRecord(string channel)
     {
-        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(StateKey))
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StateKey))
         {
-            return k == null ? null : k.GetValue(channel, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
+            return key == null ? null : key.GetValue(channel, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
         }
     }
 
     // Never delete a newer record written while recovery was running.
     private static void ClearRecord(string channel, string captured)
     {
-        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(StateKey, true))
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StateKey, true))
         {
-            if (k != null && captured != null && string.Equals(k.GetValue(channel) as string, captured, StringComparison.Ordinal))
+            if (key != null && captured != null && string.Equals(key.GetValue(channel) as string, captured, StringComparison.Ordinal))
             {
-                k.DeleteValue(channel, false);
-                k.Flush();
+                key.DeleteValue(channel, false);
+                key.Flush();
             }
         }
     }
@@ -102,10 +102,10 @@ internal static partial class ProxyLogonRecovery
         if (message == null || !Channel(message.channel) || !Valid(message.backup, true))
             throw new InvalidDataException();
         using (ProxyOwnership.Acquire())
-        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(StateKey))
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StateKey))
         {
-            k.SetValue(message.channel, Json.Serialize(message.backup), RegistryValueKind.String);
-            k.Flush();
+            key.SetValue(message.channel, Json.Serialize(message.backup), RegistryValueKind.String);
+            key.Flush();
         }
     }
 
@@ -193,18 +193,16 @@ internal static partial class ProxyLogonRecovery
         foreach (string channel in new[] { "external", "vpn" })
         {
             string result;
-            Func<string> recover = null;
             try
             {
-                if (recover == null) recover = delegate()
+                Func<string> recover = delegate()
                 {
                     using (ProxyOwnership.Acquire())
                     {
-                        string file = BackupFile(channel), captured;
+                        string file = BackupFile(channel);
                         string fileText = ReadFile(file), recordText = ReadRecord(channel);
-                        captured = RecoverStored(fileText, recordText, ParanoiaProxy.Read, s => ParanoiaProxy.Write(s.Flags, s.Server, s.Bypass, s.AutoConfig), ProbePort,
+                        return RecoverStored(fileText, recordText, ParanoiaProxy.Read, s => ParanoiaProxy.Write(s.Flags, s.Server, s.Bypass, s.AutoConfig), ProbePort,
                             c => ClearFile(file, c), c => ClearRecord(channel, c));
-                        return captured;
                     }
                 };
                 result = RecoverWithRetries(recover, () => Thread.Sleep(200));
@@ -260,17 +258,17 @@ internal static partial class ProxyLogonRecovery
         try
         {
             string path = Path.Combine(DirectoryPath, "last-logon-result.json");
-            RecoveryReport r = Json.Deserialize<RecoveryReport>(ReadFile(path) ?? "");
+            RecoveryReport report = Json.Deserialize<RecoveryReport>(ReadFile(path) ?? "");
             DateTimeOffset ignored;
-            if (r == null || r.format != 1 || r.mode != "logon" || !DateTimeOffset.TryParseExact(r.checkedAt, "o", CultureInfo.InvariantCulture, DateTimeStyles.None, out ignored) ||
-                !Regex.IsMatch(r.helperSha256 ?? "", "^[a-f0-9]{64}$") || r.result == null) return null;
-            RecoveryResult x = r.result;
-            if (x.restored < 0 || x.restored > 2 || x.preserved < 0 || x.preserved > 2 || x.failed < 0 || x.failed > 2 ||
-                x.unknown < 0 || x.unknown > 2 || x.channels == null || x.channels.Length != 2) return null;
-            foreach (ChannelResult channel in x.channels)
+            if (report == null || report.format != 1 || report.mode != "logon" || !DateTimeOffset.TryParseExact(report.checkedAt, "o", CultureInfo.InvariantCulture, DateTimeStyles.None, out ignored) ||
+                !Regex.IsMatch(report.helperSha256 ?? "", "^[a-f0-9]{64}$") || report.result == null) return null;
+            RecoveryResult result = report.result;
+            if (result.restored < 0 || result.restored > 2 || result.preserved < 0 || result.preserved > 2 || result.failed < 0 || result.failed > 2 ||
+                result.unknown < 0 || result.unknown > 2 || result.channels == null || result.channels.Length != 2) return null;
+            foreach (ChannelResult channel in result.channels)
                 if (channel == null || !Channel(channel.channel) || !Regex.IsMatch(channel.status ?? "", "^(restored|live|unknown|invalid|retry|empty|external|error)$"))
                     return null;
-            return r;
+            return report;
         }
         catch { return null; }
     }
