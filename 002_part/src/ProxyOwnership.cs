@@ -43,9 +43,9 @@ public static class ProxyOwnership {
             Match match = Regex.Match(raw.Trim(),
                 "^(?:(http|https)\\s*=\\s*)?127\\.0\\.0\\.1:(\\d{1,5})$",
                 RegexOptions.IgnoreCase);
-            int value_port;
-            if (!match.Success || !int.TryParse(match.Groups[2].Value, out value_port) ||
-                value_port != port) return false;
+            int entryPort;
+            if (!match.Success || !int.TryParse(match.Groups[2].Value, out entryPort) ||
+                entryPort != port) return false;
             string scheme = match.Groups[1].Value.ToLowerInvariant();
             // An entry with no scheme counts only when it stands alone.
             if (scheme == "") return parts.Length == 1;
@@ -124,7 +124,7 @@ internal static class ProxyGuardian {
         return failures >= 3;
     }
     private static string ReadLine(int limit) {
-        System.Text.StringBuilder value = new System.Text.StringBuilder();
+        StringBuilder value = new StringBuilder();
         int next;
         while ((next = Console.In.Read()) >= 0) {
             if (next == '\n') return value.ToString().TrimEnd('\r');
@@ -306,43 +306,43 @@ internal static class ProxyGuardian {
     }
 
     internal static void SelfTest() {
-        var expected = new Request { expected = "http=127.0.0.1:25349;https=127.0.0.1:25349",
+        var request = new Request { expected = "http=127.0.0.1:25349;https=127.0.0.1:25349",
             expectedBypass = "<local>",
             settings = new ParanoiaProxy.Snapshot { Flags = 1 } };
-        int checks = 0, unknownFailures = 0;
+        int checks = 0, listenerFailures = 0;
         // The first two failed polls must not trigger a restore, and the third must.
-        if (NeedsRestore(false, false, true, false, ref unknownFailures) ||
-            NeedsRestore(false, false, true, false, ref unknownFailures) ||
-            !NeedsRestore(false, false, true, false, ref unknownFailures)) throw new Exception("Listener threshold");
+        if (NeedsRestore(false, false, true, false, ref listenerFailures) ||
+            NeedsRestore(false, false, true, false, ref listenerFailures) ||
+            !NeedsRestore(false, false, true, false, ref listenerFailures)) throw new Exception("Listener threshold");
         checks++;
-        NeedsRestore(false, false, true, null, ref unknownFailures);
-        if (unknownFailures != 0) throw new Exception("Unknown listener");
+        NeedsRestore(false, false, true, null, ref listenerFailures);
+        if (listenerFailures != 0) throw new Exception("Unknown listener");
         checks++;
-        if (!NeedsRestore(true, false, false, null, ref unknownFailures) ||
-            !NeedsRestore(false, true, false, null, ref unknownFailures))
+        if (!NeedsRestore(true, false, false, null, ref listenerFailures) ||
+            !NeedsRestore(false, true, false, null, ref listenerFailures))
             throw new Exception("Parent lifetime");
         checks++;
         for (int i = 0; i < 8; i++)
-            if (NeedsRestore(false, false, false, false, ref unknownFailures))
+            if (NeedsRestore(false, false, false, false, ref listenerFailures))
                 throw new Exception("Foreign proxy");
         checks++;
-        var unchanged = new ParanoiaProxy.Snapshot { Flags = 3, Server = expected.expected,
+        var unchanged = new ParanoiaProxy.Snapshot { Flags = 3, Server = request.expected,
             Bypass = "<local>", AutoConfig = null };
         foreach (string variant in new[] { "own", "foreign", "pac", "edit", "race",
             "saved-own", "saved-open", "saved-closed", "saved-plain", "saved-unknown" }) {
-            var current = new ParanoiaProxy.Snapshot { Flags = 3, Server = expected.expected,
+            var current = new ParanoiaProxy.Snapshot { Flags = 3, Server = request.expected,
                 Bypass = "<local>", AutoConfig = null };
             int writes = 0, reads = 0;
-            expected.settings = new ParanoiaProxy.Snapshot { Flags = 1 };
+            request.settings = new ParanoiaProxy.Snapshot { Flags = 1 };
             if (variant == "foreign") current.Server = "127.0.0.1:9999";
             if (variant == "pac") { current.Flags = 7; current.AutoConfig = "https://company.example/proxy.pac"; }
             if (variant == "edit") current.Bypass = "<local>;user.example";
             if (variant.StartsWith("saved-")) {
-                expected.settings.Flags = 3;
-                expected.settings.Server = variant == "saved-own" ? expected.expected
+                request.settings.Flags = 3;
+                request.settings.Server = variant == "saved-own" ? request.expected
                     : "http=127.0.0.1:9999;https=127.0.0.1:9999";
             }
-            if (variant == "saved-plain") expected.settings.Server = "127.0.0.1:9999";
+            if (variant == "saved-plain") request.settings.Server = "127.0.0.1:9999";
             Func<ParanoiaProxy.Snapshot> read = () => {
                 reads++;
                 // The race case returns different settings on the second read, which exercises the
@@ -350,7 +350,7 @@ internal static class ProxyGuardian {
                 return variant == "race" && reads == 2
                     ? new ParanoiaProxy.Snapshot { Flags = 1 } : current;
             };
-            bool restored = Restore(expected, read, s => { current = s; writes++; },
+            bool restored = Restore(request, read, s => { current = s; writes++; },
                 delegate(int p) {
                     if (variant == "saved-open") return true;
                     if (variant == "saved-unknown") return null;
@@ -370,10 +370,10 @@ internal static class ProxyGuardian {
                 checks++;
             }
         }
-        expected.settings = new ParanoiaProxy.Snapshot { Flags = 1 };
+        request.settings = new ParanoiaProxy.Snapshot { Flags = 1 };
         // The writer does nothing here, so the read-back still shows owned settings and Restore
         // must report false.
-        if (Restore(expected, () => unchanged,
+        if (Restore(request, () => unchanged,
             s => { },
             p => false)) throw new Exception("Unconfirmed write reported successful");
         checks++;

@@ -21,7 +21,7 @@ public static class ProxyProgram {
 
   private static object FirewallStatus() {
     dynamic policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
-    int connected = 0, blocking = 0;
+    int connected = 0, rules = 0;
     try {
       foreach (dynamic rule in policy.Rules) {
         if ((string)rule.Name != "Paranoia Guard - VPN Drop Protection") continue;
@@ -31,12 +31,12 @@ public static class ProxyProgram {
         if ((int)rule.Protocol != 256) continue;
         if (!string.IsNullOrEmpty((string)rule.ApplicationName)) continue;
         if (!string.IsNullOrEmpty((string)rule.ServiceName)) continue;
-        blocking++;
+        rules++;
         if ((bool)rule.Enabled) connected++;
       }
       // blocking is true only while a matching rule is enabled; profiles is the count of matching
       // rules, not of firewall profiles.
-      return new { blocking = connected > 0, profiles = blocking, connected = connected };
+      return new { blocking = connected > 0, profiles = rules, connected = connected };
     } finally {
       // The policy COM object is released even when reading a rule throws.
       if (Marshal.IsComObject(policy)) Marshal.ReleaseComObject(policy);
@@ -235,16 +235,15 @@ public static class ProxyProgram {
     int externallyChangedWrites = writes;
     Assert(Json.Serialize(Execute("restore", request, read, write)).Contains("\"externalChange\":true")
         && writes == externallyChangedWrites);
-    var operatorServer = expectedServer;
-    current = new ParanoiaProxy.Snapshot { Flags = 3, Server = operatorServer, Bypass = "<local>" };
+    current = new ParanoiaProxy.Snapshot { Flags = 3, Server = expectedServer, Bypass = "<local>" };
     request.observed = current;
-    current = new ParanoiaProxy.Snapshot { Flags = 3, Server = operatorServer, Bypass = "<local>;new-edit" };
+    current = new ParanoiaProxy.Snapshot { Flags = 3, Server = expectedServer, Bypass = "<local>;new-edit" };
     Assert(Json.Serialize(Execute("restore", request, read, write)).Contains("\"externalChange\":true")
         && writes == externallyChangedWrites);
     Assert(Json.Serialize(Execute("enable", request, read, write)).Contains("\"externalChange\":true")
         && writes == externallyChangedWrites);
-    Assert(!ProxyOwnership.OwnsServer("http=127.0.0.1:25349;https=other.example:25349", operatorServer));
-    Assert(!ProxyOwnership.OwnsServer("http=127.0.0.1:25349;https=127.0.0.1:25349;socks=127.0.0.1:25349", operatorServer));
+    Assert(!ProxyOwnership.OwnsServer("http=127.0.0.1:25349;https=other.example:25349", expectedServer));
+    Assert(!ProxyOwnership.OwnsServer("http=127.0.0.1:25349;https=127.0.0.1:25349;socks=127.0.0.1:25349", expectedServer));
     Assert(ProxyOwnership.ExpectedPort("http=127.0.0.1:25349;https=127.0.0.1:8080") == 0
         && ProxyOwnership.ExpectedPort("http=127.0.0.1:99999;https=127.0.0.1:99999") == 0);
     Console.WriteLine("{\"passed\":true,\"systemSettingsChanged\":false,\"tests\":16}");
