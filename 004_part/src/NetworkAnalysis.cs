@@ -82,10 +82,10 @@ public static class NetworkAnalysis
   catch{unavailable.Add("сетевые интерфейсы");}
   try
   {
-   Type t=Type.GetTypeFromProgID("HNetCfg.FwPolicy2");dynamic policy=Activator.CreateInstance(t);
+   dynamic policy=Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
    // Only a rule with this exact name, outbound direction, block action, any protocol, no program
    // or service filter and enabled state counts as the tool's own rule.
-   try{foreach(dynamic rule in (System.Collections.IEnumerable)policy.Rules)if((string)rule.Name=="Paranoia Guard - VPN Drop Protection"&&(int)rule.Direction==2&&(int)rule.Action==0&&(int)rule.Protocol==256&&string.IsNullOrEmpty((string)rule.ApplicationName)&&string.IsNullOrEmpty((string)rule.ServiceName)&&(bool)rule.Enabled)env.ownFirewallActive=true;}
+   try{foreach(dynamic rule in policy.Rules)if((string)rule.Name=="Paranoia Guard - VPN Drop Protection"&&(int)rule.Direction==2&&(int)rule.Action==0&&(int)rule.Protocol==256&&string.IsNullOrEmpty((string)rule.ApplicationName)&&string.IsNullOrEmpty((string)rule.ServiceName)&&(bool)rule.Enabled)env.ownFirewallActive=true;}
    finally{if(System.Runtime.InteropServices.Marshal.IsComObject(policy))System.Runtime.InteropServices.Marshal.ReleaseComObject(policy);}
   }
   catch{unavailable.Add("правило блокировки DorreTix");}
@@ -96,14 +96,14 @@ public static class NetworkAnalysis
    // Files over 1 MiB are skipped and reported as unavailable, not read.
    if(new FileInfo(path).Length<=1048576)
    {
-    var checked_=new HashSet<string>(hosts,StringComparer.OrdinalIgnoreCase);var found=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    var checkedHosts=new HashSet<string>(hosts,StringComparer.OrdinalIgnoreCase);var found=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     foreach(string rawLine in File.ReadLines(path))
     {
      // Text after '#' is a comment; a line needs an IP address and at least one name, and names
      // are matched case-insensitively against the checked hosts.
      string line=rawLine.Split('#')[0];string[] parts=line.Split((char[])null,StringSplitOptions.RemoveEmptyEntries);IPAddress ip;
      if(parts.Length<2||!IPAddress.TryParse(parts[0],out ip))continue;
-     foreach(string names in parts.Skip(1))if(checked_.Contains(names))found.Add(names);
+     foreach(string name in parts.Skip(1))if(checkedHosts.Contains(name))found.Add(name);
     }
     env.hostsOverrides=found.OrderBy(value=>value).ToArray();
    }

@@ -10,7 +10,7 @@ public static class ParanoiaProxy {
         public string AutoConfig;
     }
 
-    const uint Get=75, Set=75, Done=39, Changed=37, Empty=0, FlagsUi=10, ServerId=2, BypassId=3, AutoConfigId=4;
+    const uint PerConnectionOption=75, SettingsChanged=39, Refresh=37, Empty=0, FlagsUi=10, ServerId=2, BypassId=3, AutoConfigId=4;
 
     [DllImport("wininet.dll", SetLastError=true)]
     static extern bool InternetQueryOptionW(IntPtr handle, uint option, ref Options options, ref uint size);
@@ -28,8 +28,8 @@ public static class ParanoiaProxy {
     }
 
     public static bool NotifyNetwork() {
-        bool settings=InternetSetOptionW(IntPtr.Zero, Done, IntPtr.Zero, Empty);
-        bool connections=InternetSetOptionW(IntPtr.Zero, Changed, IntPtr.Zero, Empty);
+        bool settings=InternetSetOptionW(IntPtr.Zero, SettingsChanged, IntPtr.Zero, Empty);
+        bool connections=InternetSetOptionW(IntPtr.Zero, Refresh, IntPtr.Zero, Empty);
         return settings && connections;
     }
 
@@ -46,13 +46,13 @@ public static class ParanoiaProxy {
             Count=4,
             Items=Marshal.AllocHGlobal(size*4)
         };
-        uint[] ids=(new uint[] {FlagsUi,ServerId,BypassId,AutoConfigId});
+        uint[] ids=new uint[] {FlagsUi,ServerId,BypassId,AutoConfigId};
         // The last argument is false because the memory from AllocHGlobal is uninitialized, so
         // there is no old structure to release.
         for (int i=0;i<4;i++) Marshal.StructureToPtr(new Option { Id=ids[i] }, IntPtr.Add(options.Items, size*i), false);
         try {
             uint bufferSize=options.Size;
-            if (!InternetQueryOptionW(IntPtr.Zero, Get, ref options, ref bufferSize)) throw new Win32Exception(Marshal.GetLastWin32Error());
+            if (!InternetQueryOptionW(IntPtr.Zero, PerConnectionOption, ref options, ref bufferSize)) throw new Win32Exception(Marshal.GetLastWin32Error());
             Snapshot state=new Snapshot();
             for (int i=0;i<4;i++) {
                 Option option=(Option)Marshal.PtrToStructure(IntPtr.Add(options.Items, size*i), typeof(Option));
@@ -83,7 +83,7 @@ public static class ParanoiaProxy {
             Count=4,
             Items=Marshal.AllocHGlobal(size*4)
         };
-        string[] values=(new string[] {server,bypass,autoConfig});
+        string[] values=new string[] {server,bypass,autoConfig};
         IntPtr[] texts=new IntPtr[3];
         try {
             Marshal.StructureToPtr(new Option { Id=1, Data=new Value { Number=flags } }, options.Items, false);
@@ -93,11 +93,11 @@ public static class ParanoiaProxy {
                 // value is passed as a zero pointer.
                 Marshal.StructureToPtr(new Option { Id=(uint)(i+ServerId), Data=new Value { Text=texts[i] } }, IntPtr.Add(options.Items, size*(i+1)), false);
             }
-            if (!InternetSetOptionW(IntPtr.Zero, Set, ref options, options.Size)) throw new Win32Exception(Marshal.GetLastWin32Error());
+            if (!InternetSetOptionW(IntPtr.Zero, PerConnectionOption, ref options, options.Size)) throw new Win32Exception(Marshal.GetLastWin32Error());
             // These notification results are ignored, so Write succeeds once the main set
             // succeeds.
-            InternetSetOptionW(IntPtr.Zero, Done, IntPtr.Zero, Empty);
-            InternetSetOptionW(IntPtr.Zero, Changed, IntPtr.Zero, Empty);
+            InternetSetOptionW(IntPtr.Zero, SettingsChanged, IntPtr.Zero, Empty);
+            InternetSetOptionW(IntPtr.Zero, Refresh, IntPtr.Zero, Empty);
         } finally {
             // Slots that were never allocated stay zero and are skipped, so a throw partway
             // through the loop frees only what was allocated.

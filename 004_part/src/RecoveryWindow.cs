@@ -97,8 +97,7 @@ public sealed class RecoveryWindow : Form
         RepairButton.BackColor = Color.FromArgb(133, 76, 189); AdminButton.Visible = !RecoveryService.IsAdministrator();
         root.Controls.Add(new Label { Text = "Сброс Winsock выполняется отдельно. После сброса требуется ручная перезагрузка. Отчёт отправляется только вами.", Dock = DockStyle.Fill, ForeColor = Color.FromArgb(142, 138, 166), Font = new Font("Segoe UI", 9) }, 0, 8);
 
-        ConfirmReset = () => MessageBox.Show(this,
-            "Сброс Winsock используется, если обычное восстановление не помогло.\r\n\r\nБудет сброшен каталог Winsock. Сторонние LSP-компоненты будут удалены из каталога; для некоторых сетевых программ может потребоваться восстановление или переустановка.\r\n\r\nПеред сбросом сохраняются диагностические копии каталога и конфигурации. Они не гарантируют полный откат сторонних компонентов.\r\n\r\nПосле сброса потребуется вручную перезагрузить компьютер. Сохраните работу и полностью закройте VPN-клиенты.\r\n\r\nВыполнить сброс Winsock?",
+        ConfirmReset = () => MessageBox.Show(this, WinsockRepair.Warning,
             "Сброс Winsock — нужна перезагрузка", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
         CheckButton.Click += async delegate { await RunCheck(); };
         RepairButton.Click += async delegate { await RunRepair(); };

@@ -12,7 +12,7 @@ public static class WinsockRepair {
  static async Task<byte[]> ReadBytes(Stream stream){using(var memory=new MemoryStream()){var buffer=new byte[8192];int read;while((read=await stream.ReadAsync(buffer,0,buffer.Length).ConfigureAwait(false))>0){if(memory.Length+read>1048576)throw new IOException("Превышен лимит вывода команды");memory.Write(buffer,0,read);}return memory.ToArray();}}
  /// <summary>
  /// Only three fixed netsh verbs pass the allow-list, so caller text never reaches the command
- /// line; the test at 69 feeds a chained "&amp; shutdown" string and expects rejection. Both pipes
+ /// line; the self-test feeds a chained "&amp; shutdown" string and expects rejection. Both pipes
  /// are drained concurrently before waiting, otherwise a child that fills one pipe would block and
  /// the 20-second wait would always time out. On timeout the kill is best-effort and its failure is
  /// swallowed so the timed-out result still returns.
@@ -27,7 +27,7 @@ public static class WinsockRepair {
   // Any timeout, truncation, non-zero exit or blank output from the catalog listing throws, so the
   // reset never runs without a saved catalog copy; a failing save throws out of here as well.
   guard();var catalog=command("winsock show catalog");if(catalog.TimedOut||catalog.Truncated||catalog.ExitCode!=0||string.IsNullOrWhiteSpace(catalog.Output))throw new InvalidOperationException("Не удалось сохранить каталог Winsock. Сброс не запускался.");save("winsock-catalog-before.txt",catalog.Output);
-  // The same gate for the dump: the test at 52 shows an empty dump stops after two commands with
+  // The same gate for the dump: the self-test shows an empty dump stops after two commands with
   // the reset not attempted.
   var backup=command("winsock dump");if(backup.TimedOut||backup.Truncated||backup.ExitCode!=0||string.IsNullOrWhiteSpace(backup.Output))throw new InvalidOperationException("Не удалось сохранить конфигурацию Winsock. Сброс не запускался.");save("winsock-before.txt",backup.Output);
   // The guard runs a second time just before the reset because clients may have been started
@@ -101,8 +101,7 @@ public static class RepairTests {
   assert(resetResult.RestartRequired && calls.Count==3 && resetResult.Report.Contains("не подтверждено"));
   resetResult=WinsockRepair.Execute(true,true,()=>{},ok,(name,text)=>{if(name=="winsock-reset-result.txt")throw new System.IO.IOException();});
   assert(resetResult.RestartRequired && resetResult.Report.Contains("Не удалось записать"));
-  const string winsockPrompt="Сброс Winsock используется, если обычное восстановление не помогло.\r\n\r\nБудет сброшен каталог Winsock. Сторонние LSP-компоненты будут удалены из каталога; для некоторых сетевых программ может потребоваться восстановление или переустановка.\r\n\r\nПеред сбросом сохраняются диагностические копии каталога и конфигурации. Они не гарантируют полный откат сторонних компонентов.\r\n\r\nПосле сброса потребуется вручную перезагрузить компьютер. Сохраните работу и полностью закройте VPN-клиенты.\r\n\r\nВыполнить сброс Winsock?";
-  assert(winsockPrompt.Contains("LSP") && winsockPrompt.Contains("перезагрузить") && winsockPrompt.Contains("не гарантируют полный откат"));
+  assert(WinsockRepair.Warning.Contains("LSP") && WinsockRepair.Warning.Contains("перезагрузить") && WinsockRepair.Warning.Contains("не гарантируют полный откат"));
   try{WinsockRepair.Command("winsock reset & shutdown /r /t 0");assert(false);}catch(InvalidOperationException){assert(true);}
   // A second lock taken on another thread while one is held must throw InvalidOperationException.
   using(var held=new RepairLock()){bool blocked=Task.Run(delegate{try{using(new RepairLock())return false;}catch(InvalidOperationException){return true;}}).Result;assert(blocked);}

@@ -72,9 +72,9 @@ public static class RecoveryApp {
                     verificationError = execution.verificationError;
                 }
                 else {
-                    var r = WinsockRepair.Run();
-                    report = r.Report;
-                    restart = r.RestartRequired;
+                    var reset = WinsockRepair.Run();
+                    report = reset.Report;
+                    restart = reset.RestartRequired;
                 }
             }
             // Fields not used by the chosen operation stay at their defaults: analysis and repair
@@ -236,9 +236,9 @@ public static class EmbeddedContext {
     // The PID alone is never treated as durable Windows process identity.
     public static void Configure(int expectedParent) {
         int actualParent = 0;
-        using (var q = new ManagementObjectSearcher(
+        using (var searcher = new ManagementObjectSearcher(
             "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId=" + Process.GetCurrentProcess().Id))
-        using (var results = q.Get())
+        using (var results = searcher.Get())
             foreach (ManagementObject item in results)
                 using (item) actualParent = Convert.ToInt32(item["ParentProcessId"]);
         // The caller-supplied parent PID must match the real parent reported by WMI; zero or
@@ -266,9 +266,9 @@ public static class EmbeddedContext {
         } finally { if (parent != null) parent.Dispose(); }
         // Also allow descendants of that proven VPN instance.
         var parents = new Dictionary<int, int>();
-        using (var q = new ManagementObjectSearcher(
+        using (var searcher = new ManagementObjectSearcher(
             "SELECT ProcessId,ParentProcessId FROM Win32_Process WHERE Name='Paranoia Guard.exe'"))
-        using (var results = q.Get())
+        using (var results = searcher.Get())
             foreach (ManagementObject item in results) using (item)
                 parents[Convert.ToInt32(item["ProcessId"])] =
                     Convert.ToInt32(item["ParentProcessId"]);
