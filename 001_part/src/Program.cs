@@ -49,16 +49,16 @@ public static class ParanoiaDirectPing
             int ifindex = 0;
             foreach (AddressFamily family in new[] { AddressFamily.InterNetwork, AddressFamily.InterNetworkV6 })
             {
-                string path = family == AddressFamily.InterNetwork ? local4 : local6;
-                int nif = family == AddressFamily.InterNetwork ? index4 : index6;
+                string localAddress = family == AddressFamily.InterNetwork ? local4 : local6;
+                int index = family == AddressFamily.InterNetwork ? index4 : index6;
                 // IPv4 is tried first; a family is skipped when its index is not positive or its
                 // local address does not parse.
-                if (nif > 0 && IPAddress.TryParse(path, out local))
+                if (index > 0 && IPAddress.TryParse(localAddress, out local))
                     foreach (IPAddress candidate in addresses)
                         if (candidate.AddressFamily == family && !IPAddress.IsLoopback(candidate) && !candidate.Equals(IPAddress.Any) && !candidate.Equals(IPAddress.IPv6Any) && !candidate.IsIPv6LinkLocal && !candidate.IsIPv6Multicast)
                         {
                             target = candidate;
-                            ifindex = nif;
+                            ifindex = index;
                             break;
                         }
                 if (target != null) break;
