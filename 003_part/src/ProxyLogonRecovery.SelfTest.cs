@@ -104,7 +104,7 @@ internal static partial class ProxyLogonRecovery
             if(result!=final||calls!=(retries?3:1)||waits!=(retries?2:0))
                 throw new Exception("bounded logon recovery sequence");count++;
         }
-        if(RecoveryExitCode(new RecoveryResult{restored=1})!=0||RecoveryExitCode(new RecoveryResult{preserved=1})!=0||RecoveryExitCode(new RecoveryResult{failed=1})==0||RecoveryExitCode(new RecoveryResult{unknown=1,preserved=1})==0)throw new Exception("RID_RECOVER exit policy");count++;
+        if(RecoveryExitCode(new RecoveryResult{restored=1})!=0||RecoveryExitCode(new RecoveryResult{preserved=1})!=0||RecoveryExitCode(new RecoveryResult{failed=1})==0||RecoveryExitCode(new RecoveryResult{unknown=1,preserved=1})==0)throw new Exception("recovery exit policy");count++;
         return new{ok=true,count=count,remained=false};
     }
     static object SocketSelfTest()
