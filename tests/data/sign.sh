@@ -1,6 +1,6 @@
 #!/bin/sh
 # Rebuilds the signed release records of the rollback checker's self-test from installer.exe
-# with signing-key.pem (the test key whose public half 005_part/src/pgverify.c trusts).
+# with signing-key.pem (the test key whose public half DorreTixRecovery/src/pgverify.c trusts).
 set -e
 cd "$(dirname "$0")"
 digest=$(sha256sum installer.exe | cut -d' ' -f1)
